@@ -145,6 +145,8 @@ namespace Updater
                 {
                     WindowHelpers.SetForegroundWindow(process.MainWindowHandle);
                 }
+
+                ShutDown();
             }
             else
             {

@@ -33,7 +33,7 @@ namespace Updater
 
             if (retry)
             {
-                if (Config.Instance.UpdateMode == UpdateMode.Unknown || Config.Instance.UpdateMode == UpdateMode.AutoUpdate)
+                if (Config.Instance.UpdateMode == UpdateMode.Install || Config.Instance.UpdateMode == UpdateMode.AutoUpdate)
                 {
                     if (!string.IsNullOrEmpty(Config.Instance.InstallationPackage))
                     {
@@ -143,7 +143,7 @@ namespace Updater
             {
                 progressBar.Visibility = Visibility.Collapsed;
                 progressBar.IsIndeterminate = false;
-                SetStage(Config.Instance.UpdateMode == UpdateMode.Unknown
+                SetStage(Config.Instance.UpdateMode == UpdateMode.Install
                                                                     ? "Install Complete" : "Update Complete");
                 cancelBtn.Content = "Close";
                 if (Config.Instance.LaunchWhenFinished)

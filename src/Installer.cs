@@ -11,12 +11,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interop;
-using RalnoDex.Common.Debug;
+using System.IO.Compression;
 
 namespace Updater
 {
 	using System.Diagnostics;
-	using RalnoDex.Common.Debug.Diagnostics;
 	using Microsoft.Win32;
 
 	class Installer
@@ -46,7 +45,7 @@ namespace Updater
             {
                 Trace.WriteLine($"--------Start: {DateTime.Now}----------");
 
-				if (Config.UpdateMode == UpdateMode.File || Config.UpdateMode == UpdateMode.AutoUpdate)
+				if (Config.UpdateMode == UpdateMode.Install || Config.UpdateMode == UpdateMode.AutoUpdate)
 				{
 					if (string.IsNullOrEmpty(Config.InstallationPackage) || !File.Exists(Config.InstallationPackage))
 					{
@@ -79,7 +78,7 @@ namespace Updater
                     SkipVersion();
                 }
 
-				if (Config.UpdateMode == UpdateMode.File || Config.UpdateMode == UpdateMode.AutoUpdate)
+				if (Config.UpdateMode == UpdateMode.Install || Config.UpdateMode == UpdateMode.AutoUpdate)
 				{
 					UnzipToDestination(Config.InstallationPackage, "Installing Update...");
 				}
@@ -92,7 +91,7 @@ namespace Updater
 
                 InstallPackages();
 
-				if (Config.UpdateMode == UpdateMode.File || Config.UpdateMode == UpdateMode.InstallFromUpdate)
+				if (Config.UpdateMode == UpdateMode.Install || Config.UpdateMode == UpdateMode.InstallFromUpdate)
 				{
 					if (!Config.CreateInstallLaunchShortcut)
 					{
@@ -107,7 +106,7 @@ namespace Updater
 					InstallComponents();
 				}
 
-				if (Config.UpdateMode == UpdateMode.File || Config.UpdateMode == UpdateMode.InstallFromUpdate)
+				if (Config.UpdateMode == UpdateMode.Install || Config.UpdateMode == UpdateMode.InstallFromUpdate)
 				{
 					if (Config.CreateInstallLaunchShortcut)
 					{
@@ -115,7 +114,7 @@ namespace Updater
 					}
 				}
 
-				if (Config.UpdateMode == UpdateMode.File || Config.UpdateMode == UpdateMode.InstallFromUpdate)
+				if (Config.UpdateMode == UpdateMode.Install || Config.UpdateMode == UpdateMode.InstallFromUpdate)
 				{
 					SetStage("Creating Directories...");
 					AgencyFolder.CreateDirectories();
@@ -956,7 +955,7 @@ namespace Updater
 				using (RegistryKey key = Registry.CurrentUser.CreateSubKey(registry_key))
 				{
 					var versionString = GetVersion();
-					Version v = new Version(versionString);
+					System.Version v = new System.Version(versionString);
 					key.SetValue("DisplayName", uninstallInstanceName);
 					key.SetValue("DisplayIcon", Config.Instance.Destination + "\\Uninstall.exe");
 					key.SetValue("Publisher", "RalnoDex");
