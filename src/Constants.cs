@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 
 namespace Updater
@@ -38,6 +39,7 @@ namespace Updater
     {
         public EnvironmentInfo(HSEnvironment env, string description, string shortName, string authenticateBase)
         {
+            authenticateBase = ConfigurationManager.AppSettings["AuthenticateBase." + env] ?? authenticateBase;
             this.Environment = env;
             this.Description = description;
             this.ShortName = shortName;
