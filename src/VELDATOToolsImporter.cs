@@ -138,7 +138,7 @@ namespace Updater
                 bErrors = true;
                 foreach (var bridge in Bridges)
                 {
-                    if (!bridge.Valid)
+                    if (!bridge.Valid && !bridge.ErrorLoading)
                     {
                         var text = bridgeList.AddText($"'{System.IO.Path.GetFileNameWithoutExtension(bridge.PathFilename)}' may require additional software to be installed!");
                         text.Foreground = Brushes.Red;
