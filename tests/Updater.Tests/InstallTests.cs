@@ -23,9 +23,7 @@ namespace Updater.Tests
             // As App.Install with no arguments, then LoginView.Install_Click.
             var config = Config.Instance;
             config.UpdateMode = UpdateMode.Install;
-            config.AuthenticateUrl = Constants.GetEnvironment().AuthenticateUrl;
-            config.LogoutUrl = Constants.GetEnvironment().LogoutUrl;
-            var (success, message) = await UpdaterApi.ValidateCredentials(StandInServer.Agency, StandInServer.Initials, StandInServer.Password);
+            var (success, message) = await StandInServer.SignIn(StandInServer.Password);
             Assert.True(success, message);
             config.AgencyId = StandInServer.Agency;
             config.CreateShortcut = true;
