@@ -82,7 +82,7 @@ namespace Updater
                     var exeName = Process.GetCurrentProcess().MainModule.FileName;
                     ProcessStartInfo startInfo = new ProcessStartInfo(exeName);                    
                     var args = Environment.GetCommandLineArgs().Skip(1);
-                    startInfo.Arguments = string.Join(" ", args);
+                    startInfo.Arguments = string.Join(" ", args.Select(i => "\"" + i + "\""));
                     startInfo.Verb = "runas";
                     Process.Start(startInfo);
 
@@ -273,7 +273,7 @@ namespace Updater
             var original = AssemblyFilename;
             var temp = Path.Combine(Path.GetTempPath(), Path.GetFileName(original));
             File.Copy(original, temp, true);
-            Process.Start(temp, Environment.CommandLine);
+            Process.Start(temp, string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(i => "\"" + i + "\"")));
 
             Trace.WriteLine("Shutting down...");
             ShutDown();

@@ -95,6 +95,7 @@ namespace Updater
             catch (System.Exception e)
             {
                 Trace.WriteLine(e.Message);
+                Errors.Add($"ERROR: {e.Message}");
             }
         }
 

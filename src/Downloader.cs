@@ -16,7 +16,9 @@ namespace Updater
             client.DownloadFileCompleted += client_DownloadFileCompleted;
 
             DownloadFilePath = System.IO.Path.GetTempFileName();
-            client.DownloadFile(new Uri(url), DownloadFilePath);
+            // Only the async download raises the progress and completion events; off the UI thread's
+            // context, so that waiting for it can't hold them up.
+            System.Threading.Tasks.Task.Run(() => client.DownloadFileTaskAsync(new Uri(url), DownloadFilePath)).GetAwaiter().GetResult();
         }
 
         public event DownloadProgressChangedEventHandler DownloadProgressChanged;

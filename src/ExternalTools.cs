@@ -18,7 +18,7 @@ namespace Updater
                     System.IO.FileStream fs = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
                     System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(ExternalTools));
 
-                    e = serializer.Deserialize(fs) as ExternalTools;
+                    using (fs) e = serializer.Deserialize(fs) as ExternalTools;
                     foreach (ExternalToolsItem item in e.Items)
                     {
                         if (item.Type == "Program")

@@ -64,7 +64,7 @@ namespace Updater
             }
             catch (Exception ex)
             {
-                Message = ex.Message;
+                this.Dispatcher.Invoke(() => Message = ex.Message);
             }
         }
 
@@ -98,7 +98,7 @@ namespace Updater
             this.Dispatcher.Invoke(() =>
             {
                 SetStage(e.Description);
-                Config.Instance.AddLogLine(e.GetException().StackTrace);
+                Config.Instance.AddLogLine(e.GetException()?.StackTrace);
                 Message = e.GetException()?.Message;
 
                 progressBar.Visibility = Visibility.Collapsed;

@@ -386,6 +386,7 @@ namespace Updater
 							fi.IsReadOnly = false;
 						}
 					}
+					File.Copy(file, destinationFile, true);
 				}
 			}
 
@@ -455,7 +456,6 @@ namespace Updater
                 Trace.WriteLine(ex.Message);
 				Error?.Invoke(this, new ErrorDetailEventArgs("Unable to extract installer from update.", ex));
 				extractedFilename = null;
-                throw;
             }
             return extractedFilename;
         }
@@ -702,7 +702,7 @@ namespace Updater
             {
 				AddLog("Changing File Permissions... " + entry.FullName);
 				var fileSecurity = File.GetAccessControl(destinationFileName);
-				fileSecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
+				fileSecurity.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
 				File.SetAccessControl(destinationFileName, fileSecurity);
 			}
 			catch { }

@@ -30,7 +30,7 @@ namespace Updater
             // save the current program path and parameters in base64
             var params_ = Environment.CommandLine;
             if (params_.IndexOf("/USER:", StringComparison.CurrentCultureIgnoreCase) == -1 && !string.IsNullOrWhiteSpace(user))
-                params_ += " /USER:" + user;
+                params_ += " /USER:\"" + user + "\"";
 
             if (params_.IndexOf("/agency:", StringComparison.CurrentCultureIgnoreCase) == -1)
                 if (agencyId != 0)

@@ -194,8 +194,8 @@ namespace Updater
                 {
                     // Any exception during the check is shown together with the host of the
                     // authentication URL, so the user can see which server was tried.
-                    var uri = new Uri(Config.Instance.AuthenticateUrl);
-                    this.message.Text = ex.Message + "\r\nDomain: " + uri.Host;
+                    Uri.TryCreate(Config.Instance.AuthenticateUrl, UriKind.Absolute, out var uri);
+                    this.message.Text = ex.Message + "\r\nDomain: " + uri?.Host;
                 }
             }
         }

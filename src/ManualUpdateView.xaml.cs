@@ -78,7 +78,7 @@ namespace Updater
                 if (folderBrowserDialog.ShowDialog() == DialogResult.OK)
                 {
                     var path = folderBrowserDialog.SelectedPath;
-                    Folders.Clear();
+                    Folders = new List<string>();
                     Folders.Add(path);
                     FolderCB.ItemsSource = Folders;
                     FolderCB.Text = path;

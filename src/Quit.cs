@@ -73,7 +73,14 @@ namespace Updater
             {
                 foreach (var i in Processes)
                 {
-                    i.Process.Kill();
+                    try
+                    {
+                        i.Process.Kill();
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // It has exited on its own since Load.
+                    }
                     i.Process.WaitForExit();
                 }
             }

@@ -135,7 +135,7 @@ namespace Updater
             List bridgeList = SummaryResults.AddList($"{bridges} Bridge(s) migrated from 5x");
             if (bridges > 0)
             {
-                bErrors = true;
+                bErrors = Bridges.Any(i => !i.Valid);
                 foreach (var bridge in Bridges)
                 {
                     if (!bridge.Valid && !bridge.ErrorLoading)
@@ -152,7 +152,7 @@ namespace Updater
             }
 
             var toolsInvalid = ExternalTools?.Items?.Count(i => !i.Valid) ?? 0;
-            bridgeList = SummaryResults.AddList($"{toolsInvalid} External Tool(s) migrated from 5x");
+            bridgeList = SummaryResults.AddList($"{ExternalTools?.Items?.Length ?? 0} External Tool(s) migrated from 5x");
             if (toolsInvalid > 0)
             {
                 bErrors = true;

@@ -12,7 +12,7 @@ namespace Updater.Tests
         {
             var server = StandInServer.Folder;
             MakeZip(Path.Combine(server, "runtime.zip"), ("Runtime/runtime.dll", "runtime"));
-            MakeZip(Path.Combine(server, "ralnodex.zip"), ("version.dat", "6.2.0.1"), ("RalnoDexCMS.exe", "cms"), ("Updater.exe", "updater"),
+            var zip = MakeZip(Path.Combine(server, "ralnodex.zip"), ("version.dat", "6.2.0.1"), ("RalnoDexCMS.exe", "cms"), ("Updater.exe", "updater"),
                 ("required.packages", $"{{\"Packages\":[{{\"Id\":\"Runtime\",\"Version\":\"1.0\",\"Description\":\"Runtime\",\"URL\":\"http://127.0.0.1:{StandInServer.Port}/runtime.zip\"}}]}}"));
             // The CMS's own config names an attach inbox, through the registry.
             var inbox = Dir("Inbox");
@@ -30,10 +30,13 @@ namespace Updater.Tests
             config.Migrate5xTools = false;
             config.LaunchWhenFinished = false;
 
-            var (completed, error) = RunInstaller();
+            // The download reports its progress, in bytes of the zip.
+            var downloadProgress = false;
+            var (completed, error) = RunInstaller((sender, e) => downloadProgress |= e.Total == new FileInfo(zip).Length);
 
             Assert.Null(error);
             Assert.True(completed);
+            Assert.True(downloadProgress);
             var agency = Path.Combine(config.LocalAppData, "RalnoDex", StandInServer.Agency);
             var program = Path.Combine(agency, "Program");
             Assert.Equal(program, config.Destination);

@@ -32,5 +32,24 @@ namespace Updater.Tests
             Assert.Equal("[Update]\r\nSkipVersion=6.1.0.0", File.ReadAllText(Path.Combine(installed, "RalnoDex.NoAutoUpdate.inc")));
             Assert.False(File.Exists(Path.Combine(installed, "RalnoDex.UpdateInProgress.inc")));
         }
+
+        [Fact]
+        public void ManualUpdateRunFromTheInstallationRelaunchesFromATempCopy()
+        {
+            var installed = Dir("Installed");
+            File.WriteAllText(Path.Combine(installed, "RalnoDexCMS.exe"), "old");
+            // With no package to take the updater from, the installation's own is copied; this one exits at once.
+            File.Copy("/bin/true", Path.Combine(installed, "Updater.exe"));
+            Environment.CurrentDirectory = installed;
+            Config.Instance.UpdateMode = UpdateMode.ManualUpdate;
+            Config.Instance.Destination = installed;
+            var installer = new Installer();
+            var exited = false;
+            installer.Exit += (sender, e) => exited = true;
+
+            installer.Start();
+
+            Assert.True(exited);
+        }
     }
 }

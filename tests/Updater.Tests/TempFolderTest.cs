@@ -73,11 +73,12 @@ namespace Updater.Tests
         }
 
         /// <summary>Runs the installer with the handlers InstallView gives it.</summary>
-        internal (bool completed, ErrorDetailEventArgs error) RunInstaller()
+        internal (bool completed, ErrorDetailEventArgs error) RunInstaller(EventHandler<InstallProgress> progress = null)
         {
             var installer = new Installer();
             var completed = false;
             ErrorDetailEventArgs error = null;
+            installer.ProgressChanged += progress;
             installer.Completed += (sender, e) => completed = true;
             installer.Error += (sender, e) => error = e;
             installer.ShowForceCloseButton += (sender, show) => { };
