@@ -238,7 +238,7 @@ namespace Updater
             }
         }
 
-        private void mDownloader_DownloadProgressChanged(object? sender, DownloadProgressChangedEventArgs e)
+        private void mDownloader_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             ProgressChanged?.Invoke(this, new InstallProgress((int)e.TotalBytesToReceive, (int)e.BytesReceived));
         }
@@ -329,7 +329,7 @@ namespace Updater
             }
         }
 
-        private void SetStage(string? text)
+        private void SetStage(string text)
         {
             StageChanged?.Invoke(this, text);
         }
@@ -422,7 +422,7 @@ namespace Updater
 			Process.Start(exeUpdaterFileName, arguments);
         }
 
-        private string? ExtractFileToTempFolder(string filename, string? destPathFilename = null)
+        private string ExtractFileToTempFolder(string filename, string destPathFilename = null)
         {
 			Trace.WriteLine("Getting destination filename...");
 			string extractedFilename = destPathFilename ?? Path.Combine(Path.GetTempPath(), filename);
@@ -488,7 +488,7 @@ namespace Updater
             {
 				SetStage("Launching application...");
 
-                Process? process = null;
+                Process process = null;
                 var launchProgram = Config.ProgramToLaunch ?? Path.Combine(Config.Destination, "RalnoDexCMS.exe");
 				if (Config.ProgramToLaunchParametersEncoded != null)
                 {
@@ -518,7 +518,7 @@ namespace Updater
         private void EnsureDestinationProgramsAreClosed()
         {
             var runningProcesses = new RunningProcesses();
-            string? oldText = null;
+            string oldText = null;
             var close = true;
 
             while (true)
@@ -758,7 +758,7 @@ namespace Updater
             }
         }
 
-        private void ZipProgress_ProgressChanged(object? sender, ZipProgress e)
+        private void ZipProgress_ProgressChanged(object sender, ZipProgress e)
         {
 			AddLog("Unzipping File... " + e.CurrentItem);
 			ProgressChanged?.Invoke(this, new InstallProgress(e.Total,e.Processed));
@@ -768,7 +768,7 @@ namespace Updater
         {
             SetStage("Extracting Required Packages Config...");
 
-			string? localRequiredPackageFileName = null;
+			string localRequiredPackageFileName = null;
 			if (!string.IsNullOrEmpty(Config.InstallationPackage))
 			{
 				localRequiredPackageFileName = ExtractFileToTempFolder("required.packages");

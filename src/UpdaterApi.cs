@@ -72,7 +72,7 @@ namespace Updater
                                                 requestLogout.Headers.Add("HostName", computerName);
                                                 requestLogout.Headers.Add("username", asciiUser);
 
-                                                using (await client.SendAsync(requestLogout));
+                                                using (await client.SendAsync(requestLogout)) { }
                                             }
                                         }
                                     }
