@@ -68,12 +68,12 @@ namespace Updater
             WriteHeader("1. Silent Installation of RalnoDex Components");
             WriteCmdLine($"{AppDomain.CurrentDomain.FriendlyName} /s /u {Config.Instance.UpdateUrl} {env2}" +
                          $" /ca {commandLine.CmdLineAgencyId}");
-            WriteLine(); ;
+            WriteLine();
 
             WriteHeader("2. Silent Installation of VALROLIX");
             WriteCmdLine($"{AppDomain.CurrentDomain.FriendlyName} /s /u {Config.Instance.UpdateUrl} {env2}" +
                          $" /ca {commandLine.CmdLineAgencyId} /oi");
-            WriteLine(); ;
+            WriteLine();
 
             WriteHeader("3. User's Desktop Icon (VALROLIX Only)");
             WriteCmdLine($"(path)\\{AppDomain.CurrentDomain.FriendlyName} /il {env2} /ca {commandLine.CmdLineAgencyId}");
@@ -181,7 +181,7 @@ namespace Updater
 
                 installer.StageChanged += delegate (object sender, string stage) { Trace.WriteLine(stage); };
 
-                installer.Error += (sender, e) => { Trace.WriteLine(("ERROR: " + e.Description)); };
+                installer.Error += (sender, e) => { Trace.WriteLine("ERROR: " + e.Description); };
 
                 installer.ShowForceCloseButton += delegate (object sender, bool e) { };
 

@@ -1,4 +1,3 @@
-using Updater;
 using System;
 using System.Diagnostics;
 using System.Text;

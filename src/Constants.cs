@@ -31,7 +31,7 @@ namespace Updater
 
         public static EnvironmentInfo GetEnvironment(string shortName)
         {
-            return GetEnvironments().Where(i => string.Compare(i.ShortName, shortName, true) == 0).FirstOrDefault(); ;
+            return GetEnvironments().Where(i => string.Compare(i.ShortName, shortName, true) == 0).FirstOrDefault();
         }
     }
 

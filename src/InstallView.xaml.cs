@@ -181,9 +181,7 @@ namespace Updater
         {
             SetStage("Preparing to install...");
 
-            bool retry = true;
-
-            Install(retry);
+            Install(true);
         }
 
         private void forceCloseBtn_Click(object sender, RoutedEventArgs e)

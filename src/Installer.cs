@@ -307,12 +307,12 @@ namespace Updater
                             ic.WaitForInputIdle();
                             if (Application.Current.MainWindow != null)
                             {
-                                var window = (IntPtr)new WindowInteropHelper(Application.Current.MainWindow).Handle;
+                                var window = new WindowInteropHelper(Application.Current.MainWindow).Handle;
                                 Application.Current.MainWindow.IsEnabled = false;
 
                                 WindowHelpers.SetParent(ic.MainWindowHandle, window);
                                 //set window with owner (i.e. my window)
-                                WindowHelpers.SetWindowLong(ic.MainWindowHandle, (-8), (uint)(int)(IntPtr)window); // child's window -> owner                
+                                WindowHelpers.SetWindowLong(ic.MainWindowHandle, (-8), (uint)(int)window); // child's window -> owner                
                                 //make sure it has a caption bar
                                 WindowHelpers.SetWindowLong(ic.MainWindowHandle, (-16), 0x90C00000);
                             }
@@ -861,8 +861,6 @@ namespace Updater
 
 		private void WriteHawkINI()
         {
-			AgencyFolder.Get();
-
 			var sb = new StringBuilder();
 			sb.AppendLine("[Settings]");
             sb.AppendLine("sDir_Haw=" + AgencyFolder.Haw);
