@@ -53,10 +53,10 @@ namespace Updater
                 return;
             }
 
-            var env2 = string.Empty;
+            var envArgument = string.Empty;
 
             if (!string.IsNullOrEmpty(env.ShortName))
-                env2 = $"/env {env.ShortName}";
+                envArgument = $"/env {env.ShortName}";
 
             var defaultColor = Console.ForegroundColor;
             var defaultBkColor = Console.BackgroundColor;
@@ -66,26 +66,26 @@ namespace Updater
             WriteLine();
 
             WriteHeader("1. Silent Installation of RalnoDex Components");
-            WriteCmdLine($"{AppDomain.CurrentDomain.FriendlyName} /s /u {Config.Instance.UpdateUrl} {env2}" +
+            WriteCmdLine($"{AppDomain.CurrentDomain.FriendlyName} /s /u {Config.Instance.UpdateUrl} {envArgument}" +
                          $" /ca {commandLine.CmdLineAgencyId}");
             WriteLine();
 
             WriteHeader("2. Silent Installation of VALROLIX");
-            WriteCmdLine($"{AppDomain.CurrentDomain.FriendlyName} /s /u {Config.Instance.UpdateUrl} {env2}" +
+            WriteCmdLine($"{AppDomain.CurrentDomain.FriendlyName} /s /u {Config.Instance.UpdateUrl} {envArgument}" +
                          $" /ca {commandLine.CmdLineAgencyId} /oi");
             WriteLine();
 
             WriteHeader("3. User's Desktop Icon (VALROLIX Only)");
-            WriteCmdLine($"(path)\\{AppDomain.CurrentDomain.FriendlyName} /il {env2} /ca {commandLine.CmdLineAgencyId}");
+            WriteCmdLine($"(path)\\{AppDomain.CurrentDomain.FriendlyName} /il {envArgument} /ca {commandLine.CmdLineAgencyId}");
             WriteLine();
 
             WriteHeader("4. All Users Desktop Icon (VALROLIX and Components Installation)");
-            WriteCmdLine($"{AppDomain.CurrentDomain.FriendlyName} /s /u {Config.Instance.UpdateUrl} {env2}" +
+            WriteCmdLine($"{AppDomain.CurrentDomain.FriendlyName} /s /u {Config.Instance.UpdateUrl} {envArgument}" +
                          $" /ca {commandLine.CmdLineAgencyId} /ii");
             WriteLine();
 
             WriteHeader("5. Silent Installation of VALROLIX and Components using Windows Username");
-            WriteCmdLine($"{AppDomain.CurrentDomain.FriendlyName} /s /u {Config.Instance.UpdateUrl} {env2}" +
+            WriteCmdLine($"{AppDomain.CurrentDomain.FriendlyName} /s /u {Config.Instance.UpdateUrl} {envArgument}" +
                          $" /ca {commandLine.CmdLineAgencyId} /wu (Windows Username)");
             WriteLine();
 
@@ -209,9 +209,9 @@ namespace Updater
                 string profileParentfolder = null;
 
                 //get the userprofile folder
-                string myString = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList";
+                string profileListKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList";
 
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(myString))
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(profileListKey))
                 {
                     if (key != null)
                     {
@@ -231,8 +231,8 @@ namespace Updater
                 {
                     //https://en.wikipedia.org/wiki/Special_folder
                     //this key is populated when a user logs in
-                    string myKey = $@"{sid}\Software\Microsoft\Windows\CurrentVersion\Explorer\User Shell Folders";
-                    using (RegistryKey key3 = Registry.Users.OpenSubKey(myKey))
+                    string userShellFoldersKey = $@"{sid}\Software\Microsoft\Windows\CurrentVersion\Explorer\User Shell Folders";
+                    using (RegistryKey key3 = Registry.Users.OpenSubKey(userShellFoldersKey))
                     {
                         if (key3 != null)
                         {
@@ -243,8 +243,8 @@ namespace Updater
                     //this key is populated when a user logs in
                     if (string.IsNullOrEmpty(config.LocalAppData))
                     {
-                        myKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\User Shell Folders";
-                        using (RegistryKey key3 = Registry.CurrentUser.OpenSubKey(myKey))
+                        userShellFoldersKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\User Shell Folders";
+                        using (RegistryKey key3 = Registry.CurrentUser.OpenSubKey(userShellFoldersKey))
                         {
                             if (key3 != null)
                             {

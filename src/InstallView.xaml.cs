@@ -23,8 +23,8 @@ namespace Updater
 
         public void Install(bool retry = false)
         {
-            uint WM_RALNODEX_GO = WindowHelpers.RegisterWindowMessage("WM_RALNODEX_LOCAL_INSTALL");
-            WindowHelpers.PostMessage((IntPtr)0xffff, WM_RALNODEX_GO, IntPtr.Zero, IntPtr.Zero);
+            uint WM_RALNODEX_LOCAL_INSTALL = WindowHelpers.RegisterWindowMessage("WM_RALNODEX_LOCAL_INSTALL");
+            WindowHelpers.PostMessage((IntPtr)0xffff, WM_RALNODEX_LOCAL_INSTALL, IntPtr.Zero, IntPtr.Zero);
 
             progressBar.Visibility = Visibility.Visible;
             retryBtn.Visibility = Visibility.Collapsed;

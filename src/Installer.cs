@@ -226,7 +226,7 @@ namespace Updater
             SetStage("Downloading update...");
 
             Downloader dl = new Downloader();
-            dl.DownloadProgressChanged += mDownloader_DownloadProgressChanged;
+            dl.DownloadProgressChanged += Downloader_DownloadProgressChanged;
             AddLog("Update URL: " + Config.UpdateUrl);
 
             dl.DownloadFile(Config.UpdateUrl);
@@ -238,7 +238,7 @@ namespace Updater
             }
         }
 
-        private void mDownloader_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
+        private void Downloader_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             ProgressChanged?.Invoke(this, new InstallProgress((int)e.TotalBytesToReceive, (int)e.BytesReceived));
         }
@@ -797,7 +797,7 @@ namespace Updater
 					SetStage($" Downloading Package {++count} of {total}: {requiredPackage.Description}...");
 
 					Downloader dl = new Downloader();
-					dl.DownloadProgressChanged += mDownloader_DownloadProgressChanged;
+					dl.DownloadProgressChanged += Downloader_DownloadProgressChanged;
 					dl.DownloadFile(requiredPackage.URL);
 					requiredPackage.LocalFilename = dl.DownloadFilePath;
 				});

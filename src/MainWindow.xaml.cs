@@ -17,7 +17,7 @@ namespace Updater
     /// </summary>
     public partial class MainWindow : Window
     {
-        const int DWWMA_CAPTION_COLOR = 35;
+        const int DWMWA_CAPTION_COLOR = 35;
 
         [System.Runtime.InteropServices.DllImport("dwmapi.dll")]
         private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, int[] attrValue, int attrSize);
@@ -72,7 +72,7 @@ namespace Updater
                 // styled from Loaded.
                 IntPtr hwnd = new WindowInteropHelper(this).EnsureHandle();
                 int[] attrValue = { 0x00974C00, 0x00000255, 0x00000255, 0x00000255 };
-                DwmSetWindowAttribute(hwnd, DWWMA_CAPTION_COLOR, attrValue, 4 * 1);
+                DwmSetWindowAttribute(hwnd, DWMWA_CAPTION_COLOR, attrValue, 4 * 1);
             }
             catch
             {

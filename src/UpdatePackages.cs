@@ -165,9 +165,9 @@ namespace Updater
         /// </summary>
         private static bool IsArm()
         {
-            var processName = System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture;
-            return processName == System.Runtime.InteropServices.Architecture.Arm
-                || processName == System.Runtime.InteropServices.Architecture.Arm64;
+            var architecture = System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture;
+            return architecture == System.Runtime.InteropServices.Architecture.Arm
+                || architecture == System.Runtime.InteropServices.Architecture.Arm64;
         }
     }
 }

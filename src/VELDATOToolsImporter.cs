@@ -152,13 +152,13 @@ namespace Updater
             }
 
             var toolsInvalid = ExternalTools?.Items?.Count(i => !i.Valid) ?? 0;
-            bridgeList = SummaryResults.AddList($"{ExternalTools?.Items?.Length ?? 0} External Tool(s) migrated from 5x");
+            List toolList = SummaryResults.AddList($"{ExternalTools?.Items?.Length ?? 0} External Tool(s) migrated from 5x");
             if (toolsInvalid > 0)
             {
                 bErrors = true;
                 foreach (var tool in ExternalTools.Items.Where(i => !i.Valid))
                 {
-                    var text = bridgeList.AddText($"'{System.IO.Path.GetFileNameWithoutExtension(tool.Name)}' may require additional software to be installed!");
+                    var text = toolList.AddText($"'{System.IO.Path.GetFileNameWithoutExtension(tool.Name)}' may require additional software to be installed!");
                     text.Foreground = Brushes.Red;
                 }
             }
